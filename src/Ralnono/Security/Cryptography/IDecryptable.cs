@@ -1,0 +1,35 @@
+namespace Ralnono.Security.Cryptography
+{
+    /// <summary>外部ファイルを復号化する要求を宣言します。</summary>
+    public interface IDecryptable
+    {
+        /// <summary>文字列を文字列キーで復号化して文字列で返します。</summary>
+        /// <param name="data">暗号化された文字列。</param>
+        /// <param name="key">暗号化キーの文字列。</param>
+        /// <param name="isParallel">パフォーマンスをより向上するには、並列処理し文字列を取得するにはTrueにします。
+        /// 並列処理しない場合は、False。</param>
+        /// <returns>復号化された文字列。</returns>
+        string Decode(string data, string key, bool isParallel = false);
+            /// <summary>バイト配列を文字列キーで復号化して返します。</summary>
+            /// <param name="data">暗号化されたバイト配列。</param>
+            /// <param name="key">暗号化キーの文字列。</param>
+            /// <param name="isParallel">パフォーマンスをより向上するには、並列処理し文字列を取得するにはTrueにします。
+            /// 並列処理しない場合は、False。</param>
+            /// <returns>復号化されたバイト配列。</returns>
+            byte[] Decode(byte[] data, string key, bool isParallel = false);
+            /// <summary>バイト配列をバイト配列キーで復号化して返します。</summary>
+            /// <param name="data">暗号化されたバイト配列。</param>
+            /// <param name="key">暗号化キーのバイト配列。</param>
+            /// <param name="isParallel">パフォーマンスをより向上するには、並列処理し文字列を取得するにはTrueにします。
+            /// 並列処理しない場合は、False。</param>
+            /// <returns>復号化されたバイト配列。</returns>
+            byte[] Decode(byte[] data, byte[] key, bool isParallel = false);
+            /// <summary>バイト配列を数値キーで復号化して返します。</summary>
+            /// <param name="data">暗号化されたバイト配列。</param>
+            /// <param name="keys">暗号化キーの数値配列。</param>
+            /// <param name="isParallel">パフォーマンスをより向上するには、並列処理し文字列を取得するにはTrueにします。
+            /// 並列処理しない場合は、False。</param>
+            /// <returns>復号化されたバイト配列。</returns>
+            byte[] Decode(byte[] data, uint[] keys, bool isParallel = false);
+    }
+}
