@@ -409,7 +409,7 @@ namespace Anviz
             {
                 // Only termination leaves the loop without success, so the Error branch is never
                 // reached in the current flow.
-                progress.RegistrationState = terminated ? BiometricIdentification.FingerprintRegistrationProgress.State.Terminated : BiometricIdentification.FingerprintRegistrationProgress.State.Error;
+                progress.RegistrationState = terminated ? BiometricIdentification.FingerprintRegistrationProgress.State.Cancelled : BiometricIdentification.FingerprintRegistrationProgress.State.Error;
                 OnRegistrationProgress(progress);
             }
         }

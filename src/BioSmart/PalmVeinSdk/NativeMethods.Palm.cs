@@ -71,6 +71,24 @@ namespace BioSmart.PalmVeinSdk
         public const int PBPVSSDK5_USE_PRESELECT_MATCH = 0x0010;
 
         /// <summary>
+        /// Results of the native calls.
+        /// </summary>
+        public enum ERROR_CODE
+        {
+            PSDK_ERROR_OK = 0,
+        };
+
+        /// <summary>
+        /// The parameter that selects what an enrolment registers, and its extended-template
+        /// value. Int constants, so pbpvssdk5_set_parameter takes them as they are.
+        /// </summary>
+        public static class PBPVS_SET_PARAMETER_TYPE
+        {
+            public const int PBPVS_SET_PARAM_USER_REGISTER = 0x0020;
+            public const int PBPVS_SET_PARAM_TEMPLATE_EX = 0x0001;
+        }
+
+        /// <summary>
         /// Values for PBPVSSDK5_MATCHING_LEVEL, running from 0 (highest) to 5.
         /// </summary>
         public const int MATCHING_LEVEL_HIGHEST = 0;

@@ -2,8 +2,6 @@ using System;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using Ralnono.Desktop.Service;
-using Ralnono.Util.Cryptography;
-using Ralnono.Scanner;
 using Ralnono.Desktop.Models;
 
 namespace Ralnono.Desktop.Interface

@@ -3,6 +3,8 @@ using System.Configuration.Install;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.ServiceProcess;
+using Ralnono.Desktop.Application;
+using Ralnono.Desktop.Service;
 
 namespace Ralnono.Desktop.Interface
 {
@@ -64,7 +66,7 @@ namespace Ralnono.Desktop.Interface
     /// BiometricType and a BiometricTypes array.
     /// </summary>
     [System.Runtime.Serialization.DataContractAttribute()]
-    public class GetAnyIdentifiersRequest
+    public class GetBiometricIdentifiersRequest
     {
         [System.Runtime.Serialization.DataMemberAttribute]
         public string OutputAs;
@@ -77,4 +79,40 @@ namespace Ralnono.Desktop.Interface
 
     }
 
+    /// <summary>
+    /// The Windows service: one host for the service class, with a json and a soap endpoint under
+    /// the base address of Settings.
+    /// </summary>
+    public class Program : ServiceBase
+    {
+        DesktopService service;
+        ServiceHost host;
+
+        public Program()
+        {
+            ServiceName = "Ralnono.Desktop";
+        }
+
+        static void Main()
+        {
+            ServiceBase.Run(new Program());
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            service = new DesktopService();
+            service.Start();
+            host = new ServiceHost(service, new Uri(Settings.Instance.BaseAddress));
+            host.AddServiceEndpoint(typeof(IJson), new WebHttpBinding(), "json").Behaviors.Add(new JsonBehavior());
+            host.AddServiceEndpoint(typeof(ISoap), new BasicHttpBinding(), "soap");
+            host.Open();
+        }
+
+        protected override void OnStop()
+        {
+            host.Close();
+            service.Stop();
+            Console.WriteLine("Ralnono.Desktop stopped");
+        }
+    }
 }

@@ -1,0 +1,62 @@
+using System;
+using System.Net;
+using System.Runtime.Serialization.Json;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
+
+namespace Ralnono.Desktop.Interface
+{
+    /// <summary>
+    /// Mono's WebHttpBehavior refuses message contracts with a bare body, so this one reads and
+    /// writes the message-contract object itself with DataContractJsonSerializer. Operations whose
+    /// parameter is no message contract keep the stock formatter.
+    /// </summary>
+    class JsonBehavior : WebHttpBehavior
+    {
+        public const string AllowOrigin = "Access-Control-Allow-Origin";
+
+        public override void Validate(ServiceEndpoint endpoint)
+        {
+            ValidateBinding(endpoint);
+        }
+
+        protected override IDispatchMessageFormatter GetRequestDispatchFormatter(OperationDescription operation, ServiceEndpoint endpoint)
+        {
+            Type type = operation.Messages[0].MessageType;
+            return type == null ? base.GetRequestDispatchFormatter(operation, endpoint) : new Formatter(type);
+        }
+
+        protected override IDispatchMessageFormatter GetReplyDispatchFormatter(OperationDescription operation, ServiceEndpoint endpoint)
+        {
+            Type type = operation.Messages.Count > 1 ? operation.Messages[1].MessageType : null;
+            return type == null ? base.GetReplyDispatchFormatter(operation, endpoint) : new Formatter(type);
+        }
+
+        class Formatter : IDispatchMessageFormatter
+        {
+            readonly DataContractJsonSerializer serializer;
+
+            public Formatter(Type type)
+            {
+                serializer = new DataContractJsonSerializer(type);
+            }
+
+            public void DeserializeRequest(Message message, object[] parameters)
+            {
+                parameters[0] = serializer.ReadObject(message.GetReaderAtBodyContents());
+            }
+
+            public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
+            {
+                Message reply = Message.CreateMessage(messageVersion, null, result, serializer);
+                reply.Properties.Add(WebBodyFormatMessageProperty.Name, new WebBodyFormatMessageProperty(WebContentFormat.Json));
+                var http = new HttpResponseMessageProperty();
+                http.Headers[HttpResponseHeader.ContentType] = "application/json";
+                http.Headers[AllowOrigin] = "*";
+                reply.Properties.Add(HttpResponseMessageProperty.Name, http);
+                return reply;
+            }
+        }
+    }
+} // namespace Ralnono.Desktop.Interface

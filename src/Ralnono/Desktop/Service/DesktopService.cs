@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using System.ServiceModel.Web;
+using Ralnono.Desktop.Application;
+using Ralnono.Desktop.Interface;
+using Ralnono.Desktop.Models;
+using Utils;
+
+namespace Ralnono.Desktop.Service
+{
+    /// <summary>
+    /// The operations of IJson and ISoap over the readers. "The reader" is the first USB reader
+    /// that answered at Start.
+    /// </summary>
+    [ServiceBehavior(Namespace = Constants.NamespaceUrl, InstanceContextMode = InstanceContextMode.Single, IncludeExceptionDetailInFaults = true)]
+    public class DesktopService : IJson, ISoap
+    {
+        readonly UsbReader usbReader = new UsbReader();
+
+        public void Start()
+        {
+            usbReader.Open();
+        }
+
+        public void Stop()
+        {
+            usbReader.Close();
+        }
+
+        UsbReaderMini.CardReading Reader
+        {
+            get
+            {
+                if (usbReader.Readers.Count == 0)
+                {
+                    throw new Error(Error.Codes.ReaderNotFound);
+                }
+                return usbReader.Readers[0];
+            }
+        }
+
+        public GetQuantityResponse GetQuantity(GetQuantityRequest request)
+        {
+            return new GetQuantityResponse { Quantity = (uint)usbReader.Readers.Count };
+        }
+
+        public GetVersionResponse GetVersion(GetVersionRequest request)
+        {
+            var response = new GetVersionResponse();
+            Reader.GetVersion(out response.Model, out response.Serial, out response.Version);
+            return response;
+        }
+
+        public GetIdentifiersResponse GetIdentifiers(GetIdentifiersRequest request)
+        {
+            string format = string.IsNullOrEmpty(request.OutputAs) ? "{0}" : request.OutputAs;
+            var identifiers = new List<string>();
+            string code;
+            while (usbReader.CardCodes.TryDequeue(out code))
+            {
+                identifiers.Add(string.Format(CustomStringFormat.Instance, format, code));
+            }
+            return new GetIdentifiersResponse { Identifiers = identifiers.ToArray() };
+        }
+
+        public GetCapabilitiesResponse GetCapabilities(GetCapabilitiesRequest request)
+        {
+            var reader = Reader;
+            return new GetCapabilitiesResponse { HardwareSupportedTypes = reader.GetHardwareSupportedTypes(), SupportedTypes = reader.GetSupportedTypes() };
+        }
+
+        public GetReaderTypeResponse GetReaderType(GetReaderTypeRequest request)
+        {
+            return new GetReaderTypeResponse { SupportedTypes = Reader.GetSupportedTypes() };
+        }
+
+        public SetReaderTypeResponse SetReaderType(SetReaderTypeRequest request)
+        {
+            Reader.SetSupportedIdentifierTypes(request.SupportedTypes);
+            return new SetReaderTypeResponse();
+        }
+
+        public GetOutputInterfaceResponse GetOutputInterface(GetOutputInterfaceRequest request)
+        {
+            return new GetOutputInterfaceResponse { OutputInterface = Reader.GetOutputInterface() };
+        }
+
+        public SetOutputInterfaceResponse SetOutputInterface(SetOutputInterfaceRequest request)
+        {
+            Reader.SetOutputInterface(request.OutputInterface);
+            return new SetOutputInterfaceResponse();
+        }
+
+        public GetFacilityCodeResponse GetFacilityCode(GetFacilityCodeRequest request)
+        {
+            return new GetFacilityCodeResponse { FacilityCode = Reader.GetFacilityCode() };
+        }
+
+        public SetFacilityCodeResponse SetFacilityCode(SetFacilityCodeRequest request)
+        {
+            Reader.SetFacilityCode(request.FacilityCode);
+            return new SetFacilityCodeResponse();
+        }
+
+        public GetIndicationResponse GetIndication(GetIndicationRequest request)
+        {
+            var response = new GetIndicationResponse();
+            Reader.GetIndication(out response.WaitIndicationExternal, out response.WaitIndicationInitial, out response.ReadIndication, out response.ReadIndicationTime);
+            return response;
+        }
+
+        public SetIndicationResponse SetIndication(SetIndicationRequest request)
+        {
+            Reader.SetIndication(request.WaitIndicationExternal, request.WaitIndicationInitial, request.ReadIndication, request.ReadIndicationTime);
+            return new SetIndicationResponse();
+        }
+
+        public GetBleEncryptionResponse GetBleEncryption(GetBleEncryptionRequest request)
+        {
+            return new GetBleEncryptionResponse { Enabled = Reader.IsBleEncryptionEnabled() };
+        }
+
+        /// <summary>
+        /// Key 0 turns the encryption off.
+        /// </summary>
+        public SetBleEncryptionResponse SetBleEncryption(SetBleEncryptionRequest request)
+        {
+            Reader.SetBleEncryptionKey(request.Key);
+            return new SetBleEncryptionResponse();
+        }
+
+        /// <summary>
+        /// The mobile IDs are the BLE IDs.
+        /// </summary>
+        public IsEncryptedResponse IsEncrypted(IsEncryptedRequest request)
+        {
+            return new IsEncryptedResponse { Encrypted = Reader.IsBleEncryptionEnabled() };
+        }
+
+        public SecureMobileIDsResponse SecureMobileIDs(SecureMobileIDsRequest request)
+        {
+            Reader.SetBleEncryptionKey(request.Key);
+            return new SecureMobileIDsResponse();
+        }
+
+        /// <summary>
+        /// A refused code comes back as the reader's AccessDenied result.
+        /// </summary>
+        public AuthorizationResponse Authorization(AuthorizationRequest request)
+        {
+            Reader.writeProperty(UsbReaderMini.PacketBE.Property.PROPERTY_ID_ENGINEER_ACCESS_CODE, BitConverter.GetBytes(request.AccessCode));
+            return new AuthorizationResponse();
+        }
+
+        public UploadFirmwareResponse UploadFirmware(UploadFirmwareRequest request)
+        {
+            Reader.UploadFirmware(request.Firmware);
+            return new UploadFirmwareResponse();
+        }
+
+        public GetEmailServerResponse GetEmailServer(GetEmailServerRequest request)
+        {
+            throw new Error(Error.Codes.NotSupported);
+        }
+
+        public SetEmailServerResponse SetEmailServer(SetEmailServerRequest request)
+        {
+            throw new Error(Error.Codes.NotSupported);
+        }
+
+        public IssueRemoteIdentifierResponse IssueRemoteIdentifier(IssueRemoteIdentifierRequest request)
+        {
+            throw new Error(Error.Codes.NotSupported);
+        }
+
+        public GetBiometricIdentifiersResponse GetBiometricIdentifiers(GetBiometricIdentifiersRequest request)
+        {
+            throw new Error(Error.Codes.NotSupported);
+        }
+
+        // No reader command exists for the Mifare operations and GetIdentifierInfo.
+
+        public EraseMifareIDResponse EraseMifareID(EraseMifareIDRequest request)
+        {
+            throw new Error(Error.Codes.NotSupported);
+        }
+
+        public SecureMifareIDsResponse SecureMifareIDs(SecureMifareIDsRequest request)
+        {
+            throw new Error(Error.Codes.NotSupported);
+        }
+
+        public SecureMifarePlusIDsResponse SecureMifarePlusIDs(SecureMifarePlusIDsRequest request)
+        {
+            throw new Error(Error.Codes.NotSupported);
+        }
+
+        public GetEncryptedMifareIDResponse GetEncryptedMifareID(GetEncryptedMifareIDRequest request)
+        {
+            throw new Error(Error.Codes.NotSupported);
+        }
+
+        public GetIdentifierInfoResponse GetIdentifierInfo(GetIdentifierInfoRequest request)
+        {
+            throw new Error(Error.Codes.NotSupported);
+        }
+
+        /// <summary>
+        /// The CORS preflight reply.
+        /// </summary>
+        public void GetOptions()
+        {
+            var headers = WebOperationContext.Current.OutgoingResponse.Headers;
+            headers.Add(JsonBehavior.AllowOrigin, "*");
+            headers.Add("Access-Control-Allow-Methods", "POST");
+            headers.Add("Access-Control-Allow-Headers", "Content-Type");
+        }
+    }
+} // namespace Ralnono.Desktop.Service
