@@ -108,6 +108,9 @@ namespace Ralnono.Desktop.Application
         /// </summary>
         public void Open()
         {
+            // Each reader's poll loop keeps a pool thread, and every command blocks one while its
+            // send task needs another: too few pool threads and the readers wait on each other.
+            ThreadPool.SetMinThreads(64, 64);
             string[] ports = Settings.Instance.UsbReaderPorts.Length > 0 ? Settings.Instance.UsbReaderPorts : SerialPort.GetPortNames();
             var readers = new UsbReaderMini.CardReading[ports.Length];
             var threads = ports.Select((name, i) => new Thread(() => readers[i] = Connect(name))).ToList();

@@ -355,6 +355,23 @@ namespace Ralnono.Desktop.Application
             }
 
             /// <summary>
+            /// Ends the poll loop before the port is closed.
+            /// </summary>
+            public override void Close()
+            {
+                pktPoll = null;
+                try
+                {
+                    pollTask?.Wait();
+                }
+                catch (AggregateException)
+                {
+                    // The loop may have sent once more after the check and found pktPoll gone.
+                }
+                base.Close();
+            }
+
+            /// <summary>
             /// Feeds buffered bytes into one candidate packet. It returns true when the packet
             /// finishes, whether completed or rejected. On a completed packet all pending
             /// candidates are cleared, and incomingPosition moves past the consumed bytes.
@@ -546,7 +563,7 @@ namespace Ralnono.Desktop.Application
 
 
             /// <summary>
-            /// This runs only once. The loop sends a property-read packet every cycle and waits up
+            /// This runs only once. The loop sends a poll packet every cycle and waits up
             /// to 500 ms for each poll reply. After a reply it sleeps 250 ms; after a timeout it
             /// resends at once.
             /// </summary>
@@ -556,7 +573,7 @@ namespace Ralnono.Desktop.Application
                 {
                     byte onlineIndication = Settings.Instance.UsbMiniReaderOnlineIndication;
                     byte dontTouchOtherIndications = 0xFF;
-                    pktPoll = new PacketC0(utils, new byte[] { (byte)PacketBE.Command.CMDBE_PROPERTY_READ, onlineIndication, dontTouchOtherIndications, 0x00 });
+                    pktPoll = new PacketC0(utils, new byte[] { (byte)PacketC0.Command.CMDC0_POLL, onlineIndication, dontTouchOtherIndications, 0x00 });
                     pollTask = Task.Run(() =>
                     {
                         PacketC0 reply;
@@ -732,7 +749,7 @@ namespace Ralnono.Desktop.Application
                 if (pktReply.payload.Length < 4
                     || pktReply.payload[1] != (byte)PacketBE.Command.CMDBE_PROPERTY_READ_REPLY
                     || pktReply.payload[2] != (byte)property
-                    || pktReply.payload.Length < minLength + 3)
+                    || pktReply.payload.Length < minLength + 4)
                 {
                     throw new Interface.Error(Interface.Error.Codes.InvalidReaderResponse, BitConverter.ToString(pktReply.payload).Replace("-", " "));
                 }
@@ -746,10 +763,11 @@ namespace Ralnono.Desktop.Application
 
             public void writeProperty(PacketBE.Property property, byte[] data)
             {
-                byte[] payload = new byte[data.Length + 2];
+                byte[] payload = new byte[data.Length + 3];
                 payload[0] = (byte)PacketC0.Command.CMDC0_BE_DATA;
                 payload[1] = (byte)PacketBE.Command.CMDBE_PROPERTY_WRITE;
-                Buffer.BlockCopy(data, 0, payload, 2, data.Length);
+                payload[2] = (byte)property;
+                Buffer.BlockCopy(data, 0, payload, 3, data.Length);
 
                 PacketC0 pktRequest = new PacketC0(utils, payload);
                 PacketC0 pktReply = null;
@@ -794,6 +812,7 @@ namespace Ralnono.Desktop.Application
 
             public void SetOutputInterface(byte readerInterface)
             {
+                writeProperty(PacketBE.Property.PROPERTY_ID_READER_INTERFACE, new byte[] { readerInterface });
             }
 
             #region Facility Code
@@ -811,7 +830,7 @@ namespace Ralnono.Desktop.Application
 
             public void SetFacilityCode(byte facilityCode)
             {
-                writeProperty(PacketBE.Property.PROPERTY_ID_READER_INTERFACE, new byte[] { facilityCode == 0x00 ? (byte)PacketBE.FacilityCodeFlags.Unused : (byte)PacketBE.FacilityCodeFlags.Used, facilityCode });
+                writeProperty(PacketBE.Property.PROPERTY_ID_FACILITY_CODE, new byte[] { facilityCode == 0x00 ? (byte)PacketBE.FacilityCodeFlags.Unused : (byte)PacketBE.FacilityCodeFlags.Used, facilityCode });
             }
 
             #endregion
@@ -899,11 +918,10 @@ namespace Ralnono.Desktop.Application
 
                     if (pktReply.payload.Length >= 7)
                     {
-                        // Reply bytes 1 to 4 are compared with the chunk length, not with the
-                        // offset. Bytes 5 and 6 hold a CRC16 that is checked against the sent
-                        // chunk.
+                        // Reply bytes 1 to 4 are compared with the chunk offset. Bytes 5 and 6
+                        // hold a CRC16 that is checked against the sent chunk.
                         int replyOffset = BitConverter.ToInt32(pktReply.payload, 1);
-                        if (length == replyOffset)
+                        if (offset == replyOffset)
                         {
                             replyValid = true;
                             ushort crc16 = Utils.CRC16.Checksum(0, firmware, offset, length);

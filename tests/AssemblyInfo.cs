@@ -1,0 +1,4 @@
+using Xunit;
+
+// The tests share the stand-ins and the settings of the service.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
