@@ -70,5 +70,15 @@ namespace Ralnono.Desktop.Tests
                 "\"http://tempuri.org/ISoap/GetQuantity\"");
             Assert.Contains("<Quantity>0</Quantity>", soap);
         }
+
+        /// <summary>
+        /// The host's folder holds no native library: the palm reader's SDK cannot be loaded.
+        /// </summary>
+        [Fact]
+        public void PalmVeinWithoutItsLibraryGivesReaderNotFound()
+        {
+            var fault = Assert.Throws<WebException>(() => Post("json/GetBiometricIdentifiers", "application/json", "{\"BiometricType\":\"PalmVein\"}"));
+            Assert.Contains("ReaderNotFound", new StreamReader(fault.Response.GetResponseStream()).ReadToEnd());
+        }
     }
 }

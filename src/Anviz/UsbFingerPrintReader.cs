@@ -362,12 +362,11 @@ namespace Anviz
                         }
                         ushort worstLevel = level[worstLevelIndex];
                         System.Console.WriteLine("matching level = {0}", worstLevel);
-                        // Selects the two features of the least similar pair, which are the ones
-                        // packed. For levels (7, 3, 8), index 1 is chosen and features 1 and 2 are
-                        // packed.
+                        // Of the two scans of the least similar pair, worstImageIndex is the one
+                        // that also matches the third scan worse: the scan that matches the other
+                        // two worst. For levels (7, 3, 8), it is scan 1.
                         int[] indexes = {worstLevelIndex, (worstLevelIndex + 1) % 3};
                         int worstImageIndex = indexes[0];
-                        // worstImageIndex is only logged and does not change what is packed.
                         if (level[(worstImageIndex+2)%3]>level[(worstImageIndex+1)%3])
                         {
                             worstImageIndex = (worstImageIndex+1) % 3;
@@ -377,7 +376,9 @@ namespace Anviz
                         // Quality maps a level of 0 to 9 onto 5 to 95, for example level 3 gives
                         // 35; in identification mode it stays 0.
                         quality = worstLevel * 10 + 5;
-                        count = UBio.Methods.AvzPackFeature(features[indexes[0]], features[indexes[1]], UBioSdk.gpFeatureBuf);
+                        // The two scans other than worstImageIndex are packed: features 2 and 0
+                        // for levels (7, 3, 8).
+                        count = UBio.Methods.AvzPackFeature(features[(worstImageIndex + 1) % 3], features[(worstImageIndex + 2) % 3], UBioSdk.gpFeatureBuf);
                     }
                     // The whole 512-byte buffer is copied, but only the first count bytes are
                     // encoded.

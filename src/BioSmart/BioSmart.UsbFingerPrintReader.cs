@@ -44,9 +44,32 @@ namespace BioSmart
 			return string.Format("Error {0}: cannot {1}", fpsdk_error, fpsdk_method);
 		}
 
+		/// <summary>
+		/// Loads the SDK; fpsdk_method and fpsdk_error keep the failing step for
+		/// GetErrorDescription. A nonzero handle skips setup entirely.
+		/// </summary>
 		bool Init()
 		{
-			return false;
+			if (fpsdk_handle == IntPtr.Zero)
+			{
+				try
+				{
+					fpsdk_method = "load fingerprint SDK";
+					fpsdk_error = FingerPrintSdk.NativeMethods.fpsdk5_init_library(out fpsdk_handle);
+					// A zero handle counts as failure even when the code is OK.
+					if (fpsdk_error != 0 || fpsdk_handle == IntPtr.Zero)
+					{
+						Uninit();
+						return false;
+					}
+				}
+				catch (Exception e)
+				{
+					Utils.Logger.Instance.TraceException(e, "Cannot initialize fingerprint reader. " + GetErrorDescription());
+					return false;
+				}
+			}
+			return true;
 		}
 
 		void Uninit()
@@ -94,11 +117,13 @@ namespace BioSmart
 			Console.WriteLine("enrolling...");
 
 			var fp = new FingerPrintSdk.NativeMethods.BSSDK_TEMPLATE_DATA();
-			fp.id = 0;
-			fp.user_id = 0;
-			fp.quality = 111; // not valid
-			fp.data = new byte[] { 1, 2, 3, 4 };
-			fp.size = fp.data.Length;
+
+			fpsdk_method = "enroll fingerprint template";
+			fpsdk_error = FingerPrintSdk.NativeMethods.fpsdk5_enroll(fpsdk_handle, ref fp);
+			if (fpsdk_error != 0)
+			{
+				return;
+			}
 
 			Console.WriteLine("fingerprint quality = {0}, size={1}", fp.quality, fp.data.Length);
 			var p = new BiometricIdentification.BiometricIdentifier
@@ -112,12 +137,19 @@ namespace BioSmart
 		}
 
 		/// <summary>
-		/// Joins only a live thread. Uninit runs in every case.
+		/// Cancels and joins only a live thread. Uninit runs in every case.
 		/// </summary>
 		public void Stop()
 		{
 			if (enrolling_thread != null && enrolling_thread.IsAlive) // already started
 			{
+				lock (this)
+				{
+					if (enrolling_thread != null && enrolling_thread.IsAlive)
+					{
+						FingerPrintSdk.NativeMethods.fpsdk5_cancel(fpsdk_handle);
+					}
+				}
 				enrolling_thread.Join();
 				enrolling_thread = null;
 			}

@@ -52,6 +52,12 @@ namespace ZKTeco
 
 		bool initialized = false;
 
+		public MA300()
+		{
+			axCZKEM1 = new zkemkeeper.CZKEM();
+			axCZKEM1.OnEnrollFinger += new zkemkeeper._IZKEMEvents_OnEnrollFingerEventHandler(axCZKEM1_OnEnrollFinger);
+			axCZKEM1.OnFingerFeature += new zkemkeeper._IZKEMEvents_OnFingerFeatureEventHandler(axCZKEM1_OnFingerFeature);
+		}
 
 		~MA300()
 		{

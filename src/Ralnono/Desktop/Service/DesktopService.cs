@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Web;
+using BiometricIdentification;
 using Ralnono.Desktop.Application;
 using Ralnono.Desktop.Interface;
 using Ralnono.Desktop.Models;
@@ -17,6 +19,34 @@ namespace Ralnono.Desktop.Service
     public class DesktopService : IJson, ISoap
     {
         readonly UsbReader usbReader = new UsbReader();
+        internal readonly Anviz.UsbFingerPrintReader anviz = new Anviz.UsbFingerPrintReader();
+        readonly BioSmart.UsbFingerPrintReader bioSmartFingerPrint = new BioSmart.UsbFingerPrintReader();
+        readonly BioSmart.UsbPalmVeinReader bioSmartPalmVein = new BioSmart.UsbPalmVeinReader();
+        internal readonly ZKTeco.MA300 ma300 = new ZKTeco.MA300();
+
+        /// <summary>
+        /// What the biometric readers acquired and no call has returned yet.
+        /// </summary>
+        readonly List<BiometricIdentifier> biometricIdentifiers = new List<BiometricIdentifier>();
+        string registrationStatus = "";
+
+        public DesktopService()
+        {
+            anviz.OnFingerPrintAcquired += Keep;
+            anviz.OnRegistrationProgress += progress => registrationStatus =
+                FingerprintRegistrationProgress.FingerprintRegistrationStatusDescriptions[((FingerprintRegistrationProgress)progress).RegistrationState];
+            bioSmartFingerPrint.OnFingerPrintAcquired += Keep;
+            bioSmartPalmVein.OnPalmVeinAcquired += Keep;
+            ma300.OnFingerPrintAcquired += Keep;
+        }
+
+        void Keep(BiometricIdentifier identifier)
+        {
+            lock (biometricIdentifiers)
+            {
+                biometricIdentifiers.Add(identifier);
+            }
+        }
 
         public void Start()
         {
@@ -26,6 +56,25 @@ namespace Ralnono.Desktop.Service
         public void Stop()
         {
             usbReader.Close();
+            anviz.Stop();
+            bioSmartFingerPrint.Stop();
+            bioSmartPalmVein.Stop();
+            ma300.Stop();
+        }
+
+        /// <summary>
+        /// A reader whose SDK library cannot be loaded counts as not present.
+        /// </summary>
+        static bool Present(Func<bool> isPresent)
+        {
+            try
+            {
+                return isPresent();
+            }
+            catch (DllNotFoundException)
+            {
+                return false;
+            }
         }
 
         UsbReaderMini.CardReading Reader
@@ -174,9 +223,39 @@ namespace Ralnono.Desktop.Service
             throw new Error(Error.Codes.NotSupported);
         }
 
+        /// <summary>
+        /// Returns, and forgets, the kept identifiers of the requested types. With none kept, it
+        /// starts every present reader of those types; a client calls again until identifiers come.
+        /// </summary>
         public GetBiometricIdentifiersResponse GetBiometricIdentifiers(GetBiometricIdentifiersRequest request)
         {
-            throw new Error(Error.Codes.NotSupported);
+            string[] types = request.BiometricTypes?.Length > 0 ? request.BiometricTypes : new[] { request.BiometricType };
+            BiometricIdentifier[] identifiers;
+            lock (biometricIdentifiers)
+            {
+                identifiers = biometricIdentifiers.Where(identifier => types.Contains(identifier.BiometricType)).ToArray();
+                biometricIdentifiers.RemoveAll(identifier => types.Contains(identifier.BiometricType));
+            }
+            if (identifiers.Length == 0)
+            {
+                bool started = false;
+                if (types.Contains(BiometricIdentifier.BiometricTypeFingerPrint))
+                {
+                    anviz.IdentificationMode = request.BiometricIdentificationMode;
+                    started |= Present(anviz.IsPresent) && anviz.Start();
+                    started |= Present(bioSmartFingerPrint.IsPresent) && bioSmartFingerPrint.Start();
+                    started |= Present(ma300.IsPresent) && ma300.Start();
+                }
+                if (types.Contains(BiometricIdentifier.BiometricTypePalmVein))
+                {
+                    started |= Present(bioSmartPalmVein.IsPresent) && bioSmartPalmVein.Start();
+                }
+                if (!started)
+                {
+                    throw new Error(Error.Codes.ReaderNotFound);
+                }
+            }
+            return new GetBiometricIdentifiersResponse { Identifiers = identifiers, RegistrationStatus = registrationStatus };
         }
 
         // No reader command exists for the Mifare operations and GetIdentifierInfo.
