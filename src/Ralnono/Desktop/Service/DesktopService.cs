@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Mail;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using BiometricIdentification;
@@ -210,17 +212,45 @@ namespace Ralnono.Desktop.Service
 
         public GetEmailServerResponse GetEmailServer(GetEmailServerRequest request)
         {
-            throw new Error(Error.Codes.NotSupported);
+            var settings = Settings.Instance;
+            return new GetEmailServerResponse { Host = settings.EmailServerHost, Port = settings.EmailServerPort, From = settings.EmailServerFrom,
+                UserName = settings.EmailServerUserName, Password = settings.EmailServerPassword };
         }
 
+        /// <summary>
+        /// Keeps the email server in the settings file.
+        /// </summary>
         public SetEmailServerResponse SetEmailServer(SetEmailServerRequest request)
         {
-            throw new Error(Error.Codes.NotSupported);
+            var settings = Settings.Instance;
+            settings.EmailServerHost = request.Host;
+            settings.EmailServerPort = request.Port;
+            settings.EmailServerFrom = request.From;
+            settings.EmailServerUserName = request.UserName;
+            settings.EmailServerPassword = request.Password;
+            settings.Save();
+            return new SetEmailServerResponse();
         }
 
+        /// <summary>
+        /// Mails the identifier to the address through the email server of the settings.
+        /// </summary>
         public IssueRemoteIdentifierResponse IssueRemoteIdentifier(IssueRemoteIdentifierRequest request)
         {
-            throw new Error(Error.Codes.NotSupported);
+            var settings = Settings.Instance;
+            if (string.IsNullOrEmpty(settings.EmailServerHost))
+            {
+                throw new Error(Error.Codes.NotSupported);
+            }
+            using (var client = new SmtpClient(settings.EmailServerHost, settings.EmailServerPort))
+            {
+                if (!string.IsNullOrEmpty(settings.EmailServerUserName))
+                {
+                    client.Credentials = new NetworkCredential(settings.EmailServerUserName, settings.EmailServerPassword);
+                }
+                client.Send(settings.EmailServerFrom, request.Email, "Remote identifier", request.Identifier);
+            }
+            return new IssueRemoteIdentifierResponse();
         }
 
         /// <summary>
