@@ -79,6 +79,7 @@ namespace Ralnono.Desktop.Tests
         {
             var fault = Assert.Throws<WebException>(() => Post("json/GetBiometricIdentifiers", "application/json", "{\"BiometricType\":\"PalmVein\"}"));
             Assert.Contains("ReaderNotFound", new StreamReader(fault.Response.GetResponseStream()).ReadToEnd());
+            Assert.Equal("*", fault.Response.Headers["Access-Control-Allow-Origin"]);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Runtime.Serialization.Json;
+using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
@@ -10,7 +11,8 @@ namespace Ralnono.Desktop.Interface
     /// <summary>
     /// Mono's WebHttpBehavior refuses message contracts with a bare body, so this one reads and
     /// writes the message-contract object itself with DataContractJsonSerializer. Operations whose
-    /// parameter is no message contract keep the stock formatter.
+    /// parameter is no message contract keep the stock formatter. Every reply, a fault too,
+    /// allows pages of any origin to read it.
     /// </summary>
     class JsonBehavior : WebHttpBehavior
     {
@@ -19,6 +21,12 @@ namespace Ralnono.Desktop.Interface
         public override void Validate(ServiceEndpoint endpoint)
         {
             ValidateBinding(endpoint);
+        }
+
+        public override void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+        {
+            base.ApplyDispatchBehavior(endpoint, endpointDispatcher);
+            endpointDispatcher.DispatchRuntime.MessageInspectors.Add(new AllowOriginInspector());
         }
 
         protected override IDispatchMessageFormatter GetRequestDispatchFormatter(OperationDescription operation, ServiceEndpoint endpoint)
@@ -53,9 +61,26 @@ namespace Ralnono.Desktop.Interface
                 reply.Properties.Add(WebBodyFormatMessageProperty.Name, new WebBodyFormatMessageProperty(WebContentFormat.Json));
                 var http = new HttpResponseMessageProperty();
                 http.Headers[HttpResponseHeader.ContentType] = "application/json";
-                http.Headers[AllowOrigin] = "*";
                 reply.Properties.Add(HttpResponseMessageProperty.Name, http);
                 return reply;
+            }
+        }
+
+        class AllowOriginInspector : IDispatchMessageInspector
+        {
+            public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
+            {
+                return null;
+            }
+
+            public void BeforeSendReply(ref Message reply, object correlationState)
+            {
+                object http;
+                if (!reply.Properties.TryGetValue(HttpResponseMessageProperty.Name, out http))
+                {
+                    reply.Properties.Add(HttpResponseMessageProperty.Name, http = new HttpResponseMessageProperty());
+                }
+                ((HttpResponseMessageProperty)http).Headers[AllowOrigin] = "*";
             }
         }
     }

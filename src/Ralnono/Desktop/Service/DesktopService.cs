@@ -15,7 +15,9 @@ namespace Ralnono.Desktop.Service
 {
     /// <summary>
     /// The operations of IJson and ISoap over the readers. "The reader" is the first USB reader
-    /// that answered at Start.
+    /// that answered at Start. Mono answers every exception, FaultException too, with a bare
+    /// internal fault unless exception details are included: with them the fault's reason is
+    /// the Error's code and details.
     /// </summary>
     [ServiceBehavior(Namespace = Constants.NamespaceUrl, InstanceContextMode = InstanceContextMode.Single, IncludeExceptionDetailInFaults = true)]
     public class DesktopService : IJson, ISoap
@@ -321,7 +323,6 @@ namespace Ralnono.Desktop.Service
         public void GetOptions()
         {
             var headers = WebOperationContext.Current.OutgoingResponse.Headers;
-            headers.Add(JsonBehavior.AllowOrigin, "*");
             headers.Add("Access-Control-Allow-Methods", "POST");
             headers.Add("Access-Control-Allow-Headers", "Content-Type");
         }
