@@ -74,8 +74,11 @@ namespace Ralnono.Desktop.Tests
         {
             service?.Stop();
             device?.Kill();
-            socat?.Kill();
-            Directory.Delete(folder, true);
+            if (socat != null)
+            {
+                socat.Kill();
+                Directory.Delete(folder, true);
+            }
         }
 
         [Fact]
@@ -123,7 +126,24 @@ namespace Ralnono.Desktop.Tests
                 service.Authorization(new AuthorizationRequest { AccessCode = 12345 });
                 service.SetFacilityCode(set);
                 Assert.Equal(7, service.GetFacilityCode(new GetFacilityCodeRequest()).FacilityCode);
+                service.SetOutputInterface(new SetOutputInterfaceRequest { OutputInterface = 2 });
+                Assert.Equal(2, service.GetOutputInterface(new GetOutputInterfaceRequest()).OutputInterface);
             });
+        }
+
+        [Fact]
+        public void OperationsWithNoReaderCommandAreNotSupported()
+        {
+            var service = new DesktopService();
+            var calls = new Action[]
+            {
+                () => service.EraseMifareID(new EraseMifareIDRequest()),
+                () => service.SecureMifareIDs(new SecureMifareIDsRequest()),
+                () => service.SecureMifarePlusIDs(new SecureMifarePlusIDsRequest()),
+                () => service.GetEncryptedMifareID(new GetEncryptedMifareIDRequest()),
+                () => service.GetIdentifierInfo(new GetIdentifierInfoRequest()),
+            };
+            Assert.All(calls, call => Assert.Equal("NotSupported", Assert.Throws<Error>(call).Message));
         }
 
         [Fact]

@@ -110,6 +110,7 @@ namespace Ralnono.Desktop.Application
         {
             // Each reader's poll loop keeps a pool thread, and every command blocks one while its
             // send task needs another: too few pool threads and the readers wait on each other.
+            // Mono's pool ignores this minimum; MONO_THREADS_PER_CPU sets it there.
             ThreadPool.SetMinThreads(64, 64);
             string[] ports = Settings.Instance.UsbReaderPorts.Length > 0 ? Settings.Instance.UsbReaderPorts : SerialPort.GetPortNames();
             var readers = new UsbReaderMini.CardReading[ports.Length];
