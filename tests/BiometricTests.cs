@@ -79,6 +79,20 @@ namespace Ralnono.Desktop.Tests
         }
 
         [Fact]
+        public void AnvizEnrolsForAnOwnerThatTakesNoProgress()
+        {
+            var anviz = new UsbFingerPrintReader();
+            BiometricIdentifier identifier = null;
+            anviz.OnFingerPrintAcquired += acquired => identifier = acquired;
+            Assert.True(anviz.Start());
+            for (var end = DateTime.Now.AddSeconds(40); identifier == null && DateTime.Now < end; Thread.Sleep(100))
+            {
+            }
+            anviz.Stop();
+            Assert.Equal(6, identifier?.Bitmaps.Length);
+        }
+
+        [Fact]
         public void AnvizIdentificationScansOnce()
         {
             var identifier = Collect(Request("FingerPrint", identification: true), i => i.Bitmaps != null);
@@ -146,7 +160,6 @@ namespace Ralnono.Desktop.Tests
             public uint AvzOpenLED(short uDeviceID) { return 0; }
             public ushort AvzSaveHueBMPFile(string pName, byte[] praw) { return 0; }
             public ushort AvzSaveClrBMPFile(string pName, byte[] praw) { return 0; }
-            public int AvzUnpackFeature(byte[] pFeatureBuf, byte[] pFeature1, byte[] pFeature2) { return 1; }
 
             public void AvzGetImage(short uDeviceID, byte[] pImage, ref ushort uStatus)
             {
@@ -167,6 +180,13 @@ namespace Ralnono.Desktop.Tests
                 return 2;
             }
 
+            public int AvzUnpackFeature(byte[] pFeatureBuf, byte[] pFeature1, byte[] pFeature2)
+            {
+                pFeature1[0] = pFeatureBuf[0];
+                pFeature2[0] = pFeatureBuf[1];
+                return 4;
+            }
+
             public int AvzMatch(byte[] pFeature1, byte[] pFeature2, ushort level, ushort rotate)
             {
                 return level <= levels[pFeature1[0] - 1] ? 0 : 1;
@@ -183,6 +203,10 @@ namespace Ralnono.Desktop.Tests
                 var identifier = Collect(Request("FingerPrint"), i => i.Bitmaps?.Length > 0);
                 Assert.Equal(new byte[] { 3, 1 }, Convert.FromBase64String(identifier.Data));
                 Assert.Equal(35, identifier.Quality);
+                // Packed into 512 bytes, it unpacks to the first of the two.
+                var packed = new byte[512];
+                Convert.FromBase64String(identifier.Data).CopyTo(packed, 0);
+                Assert.Equal(new byte[] { 3 }.Concat(new byte[255]), UBio.GetUnpackedFeature(packed));
             }
             finally
             {

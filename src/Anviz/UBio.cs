@@ -468,8 +468,8 @@ namespace Anviz
                     {
                         feature[i] = pimagein[0];
                     }
-                    // Throws if pimagebin is null, although the native call allows null here.
-                    for (int i = 0; i < pimagebin.Length; ++i)
+                    // pimagebin may be null, as the native call allows.
+                    for (int i = 0; pimagebin != null && i < pimagebin.Length; ++i)
                     {
                         pimagebin[i] = pimagein[0];
                     }
@@ -538,8 +538,8 @@ namespace Anviz
             /// <param name="pFeature2">Feature of one fingerprint</param>
             public int AvzUnpackFeature(byte[] pFeatureBuf, byte[] pFeature1, byte[] pFeature2)
             {
-                // A return of 0 is treated as success by GetUnpackedFeature, which then returns
-                // the untouched second-half buffer of zeros.
+                // A return of 0 is a failed unpack, so GetUnpackedFeature returns the packed
+                // input as is.
                 return 0;
             }
 
@@ -583,9 +583,9 @@ namespace Anviz
                 var feature1 = new byte[256];
                 var feature2 = new byte[256];
                 var r = Methods.AvzUnpackFeature(feature, feature1, feature2);
-                // Non-zero is treated as a failed unpack, so the packed input is returned
-                // unchanged; only the first of the two decoded features is kept.
-                return r != 0 ? feature : feature1;
+                // Below 4 is a failed unpack, so the packed input is returned unchanged; only the
+                // first of the two decoded features is kept.
+                return r < 4 ? feature : feature1;
             }
             else
             {

@@ -272,9 +272,8 @@ namespace Anviz
                     if (!IdentificationMode)
                     {
                         progress.RegistrationState = BiometricIdentification.FingerprintRegistrationProgress.WaitingFingerStatusIndexed[watchdog];
-                        // Throws if no handler is subscribed, since the event is raised without a
-                        // null check.
-                        OnRegistrationProgress(progress);
+                        // An owner may subscribe to the acquired event alone.
+                        OnRegistrationProgress?.Invoke(progress);
                     }
 
                     images[watchdog] = waitFinger();
@@ -290,7 +289,7 @@ namespace Anviz
                     // still refers to the current slot.
                     bitmaps[watchdog] = WriteToByteArray(temp => {UBio.Methods.AvzSaveHueBMPFile(temp, images[watchdog]);});
                     progress.RegistrationState = BiometricIdentification.FingerprintRegistrationProgress.State.WaitingRemoveFinger;
-                    OnRegistrationProgress(progress);
+                    OnRegistrationProgress?.Invoke(progress);
                     waitFingerRemoved();
                     if (terminated)
                     {
@@ -396,7 +395,7 @@ namespace Anviz
                     if (!IdentificationMode)
                     {
                         progress.RegistrationState = BiometricIdentification.FingerprintRegistrationProgress.State.Success;
-                        OnRegistrationProgress(progress);
+                        OnRegistrationProgress?.Invoke(progress);
                     }
                     success = true;
                     break;
@@ -411,7 +410,7 @@ namespace Anviz
                 // Only termination leaves the loop without success, so the Error branch is never
                 // reached in the current flow.
                 progress.RegistrationState = terminated ? BiometricIdentification.FingerprintRegistrationProgress.State.Cancelled : BiometricIdentification.FingerprintRegistrationProgress.State.Error;
-                OnRegistrationProgress(progress);
+                OnRegistrationProgress?.Invoke(progress);
             }
         }
         

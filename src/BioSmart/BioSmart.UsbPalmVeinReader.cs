@@ -94,6 +94,7 @@ namespace BioSmart
 				{
 					// SDK exceptions are logged together with the last step attempted.
 					Utils.Logger.Instance.TraceException(e, "Cannot initialize palm vein reader. " + GetErrorDescription());
+					Uninit();
 					return false;
 				}
 			}

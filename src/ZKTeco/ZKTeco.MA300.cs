@@ -216,6 +216,9 @@ namespace ZKTeco
 				return false;
 			}
 
+			// Before the thread starts, so a stale Set is dropped but a Stop that follows at once
+			// still ends the capture's wait.
+			ewhEnrolled.Reset();
 			enrolling_thread = new System.Threading.Thread(()=>Enroll());
 			enrolling_thread.Start(); // async start
 			return true;
@@ -249,11 +252,9 @@ namespace ZKTeco
 				Trace("Temporary user template deleting error " + GetLastError().ToString());
 			}
 
-			// Must run before StartEnrollEx, so this capture's events are not overwritten and a
-			// stale Set is dropped.
+			// Must run before StartEnrollEx, so this capture's events are not overwritten.
 			enrollmentError = 0;
 			score = MaximalScore;
-			ewhEnrolled.Reset();
 
 			if (axCZKEM1.StartEnrollEx(sEnrolledUserId, iEnrolledFingerIndex, iEnrolledFingerFlag))
 			{

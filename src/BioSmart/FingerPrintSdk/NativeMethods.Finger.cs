@@ -115,11 +115,12 @@ namespace BioSmart.FingerPrintSdk
         {
             TemplateDataPrivate t1_private = new TemplateDataPrivate() { size = t1.size, data = Marshal.AllocHGlobal(t1.data.Length) };
             Marshal.Copy(t1.data, 0, t1_private.data, t1.data.Length);
-            TemplateDataPrivate t2_private = new TemplateDataPrivate() { size = t2.size, data = Marshal.AllocHGlobal(t2.data.Length) };
-            Marshal.Copy(t2.data, 0, t2_private.data, t2.data.Length);
+            TemplateDataPrivate t2_private = new TemplateDataPrivate() { size = t2.size };
             bool result = false;
             try
             {
+                t2_private.data = Marshal.AllocHGlobal(t2.data.Length);
+                Marshal.Copy(t2.data, 0, t2_private.data, t2.data.Length);
                 result = fpsdk5_compare(handle, ref t1_private, ref t2_private);
             }
             finally
