@@ -100,15 +100,17 @@ namespace Ralnono.Desktop.Tests
             Run(() =>
             {
                 Start();
+                // A triple-size Mifare UID, ten bytes: its first eight are kept.
+                device.StandardInput.WriteLine("06 0102030405060708090A");
                 device.StandardInput.WriteLine("06 04A1B2C3D4E5F6");
                 device.StandardInput.WriteLine("01 0012345678");
                 device.StandardInput.Flush();
                 var identifiers = new string[0];
-                for (int i = 0; i < 50 && identifiers.Length < 2; i++, Thread.Sleep(100))
+                for (int i = 0; i < 50 && identifiers.Length < 3; i++, Thread.Sleep(100))
                 {
                     identifiers = identifiers.Concat(service.GetIdentifiers(new GetIdentifiersRequest { OutputAs = "{0:L}" }).Identifiers).ToArray();
                 }
-                Assert.Equal(new[] { "mifare[04a1b2c3d4e5f6] 212,58870", "em-marine[0012] 052,22136" }, identifiers);
+                Assert.Equal(new[] { "mifare[02030405060708] 006,01800", "mifare[04a1b2c3d4e5f6] 212,58870", "em-marine[0012] 052,22136" }, identifiers);
                 Assert.Empty(service.GetIdentifiers(new GetIdentifiersRequest()).Identifiers);
             });
         }
@@ -128,6 +130,36 @@ namespace Ralnono.Desktop.Tests
                 Assert.Equal(7, service.GetFacilityCode(new GetFacilityCodeRequest()).FacilityCode);
                 service.SetOutputInterface(new SetOutputInterfaceRequest { OutputInterface = 2 });
                 Assert.Equal(2, service.GetOutputInterface(new GetOutputInterfaceRequest()).OutputInterface);
+            });
+        }
+
+        /// <summary>
+        /// A reader that answers the type request six times over: 126 bytes at once, more than
+        /// the receive buffer holds.
+        /// </summary>
+        [Fact]
+        public void RepliesThatArriveTogether()
+        {
+            Run(() =>
+            {
+                var reader = Task.Run(() =>
+                {
+                    while (!File.Exists(folder + "/device"))
+                    {
+                        Thread.Sleep(50);
+                    }
+                    var input = new FileStream(folder + "/device", FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+                    var output = new FileStream(folder + "/device", FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
+                    input.ReadByte();
+                    byte[] typeReply = { 0x04, 0x64, 0x02, 1, 5, 0x0A, 0x1B, 0x2C, 0x3D, 0x4E, 0x5F };
+                    byte[] replies = Enumerable.Repeat(new UsbReaderMini.PacketC0(new UsbReaderMini.UtilsC0(), typeReply).raw(), 6).SelectMany(raw => raw).ToArray();
+                    output.Write(replies, 0, replies.Length);
+                    output.Flush();
+                    return new[] { input, output };
+                });
+                Start(withDevice: false);
+                Assert.Equal(1u, service.GetQuantity(new GetQuantityRequest()).Quantity);
+                Array.ForEach(reader.Result, stream => stream.Dispose());
             });
         }
 

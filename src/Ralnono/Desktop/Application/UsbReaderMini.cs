@@ -315,8 +315,8 @@ namespace Ralnono.Desktop.Application
         public class CardReading : UsbReader.CardReading
         {
             /// <summary>
-            /// The receive buffer is 100 bytes. A single DataReceived call that finds more bytes
-            /// waiting, starting from incomingPosition, would overrun it inside port.Read.
+            /// The receive buffer is 100 bytes. A DataReceived call reads no more than fits from
+            /// incomingPosition; the rest waits for the next call.
             /// </summary>
             static int incomingBufferSize = 100;
             static int maximalBodyLength = 120;
@@ -403,7 +403,7 @@ namespace Ralnono.Desktop.Application
             {
                 lock (incomingLock)
                 {
-                    int bytesToRead = port.BytesToRead;
+                    int bytesToRead = Math.Min(port.BytesToRead, incoming.Length - incomingPosition);
                     int stopPosition = incomingPosition + bytesToRead;
                     var stepBytes = port.Read(incoming, incomingPosition, bytesToRead);
                     var stepBytesOnly = new byte[bytesToRead];
@@ -448,11 +448,11 @@ namespace Ralnono.Desktop.Application
                     return;
 
                 byte len = pkt.payload[2];
-                if (len <= 2) return;
+                if (len <= 2 || pkt.payload.Length < len + 3) return;
 
                 // The card value is right-aligned into an 8-byte buffer, so the formats below can
                 // index from the end whatever the value length. For example, len 7 gives 5 value
-                // bytes, copied into value[3..7].
+                // bytes, copied into value[3..7]; a longer value keeps its first 8 bytes.
                 var regStep = (byte)(len - 2);
                 byte type = pkt.payload[3];
                 byte flags = pkt.payload[4];
@@ -460,7 +460,7 @@ namespace Ralnono.Desktop.Application
                 byte[] value = new byte[8];
                 var stCardNumber = "";
 
-                Buffer.BlockCopy(pkt.payload, 5, value, value.Length - regStep, Math.Min(value.Length, regStep));
+                Buffer.BlockCopy(pkt.payload, 5, value, Math.Max(0, value.Length - regStep), Math.Min(value.Length, regStep));
 
                 UsbReader.USBZ2CardParser.USBZ2CardType intCardType = UsbReader.USBZ2CardParser.USBZ2CardType.uctNone;
                 switch (type)
@@ -656,7 +656,7 @@ namespace Ralnono.Desktop.Application
                 {
                     return await sendPacketTask(pktRequest, replyCommandExcepted, timeout);
                 }
-                catch (AggregateException e)
+                catch (Exception e)
                 {
                     return null;
                 }
