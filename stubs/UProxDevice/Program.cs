@@ -135,7 +135,7 @@ class Program
                     return new byte[] { (byte)C0.Command.CMDC0_POLL_REPLY, 0x00 };
                 }
                 // Type, no flags, then the value; the length counts type and flags too.
-                return new byte[] { (byte)C0.Command.CMDC0_POLL_REPLY, 0x01, (byte)(card.Length + 1), card[0], 0x00 }.Concat(card.Skip(1)).ToArray();
+                return new byte[] { (byte)C0.Command.CMDC0_POLL_REPLY, (byte)C0.Control.CTLC0_CARD_INFO, (byte)(card.Length + 1), card[0], 0x00 }.Concat(card.Skip(1)).ToArray();
             case C0.Command.CMDC0_BE_DATA:
                 return Data(request);
             case C0.Command.CMDC0_BE_FILE_WRITE:

@@ -167,7 +167,7 @@ namespace Ralnono.Desktop.Application
                 // The payload checksum travels inside the encrypted body, right after the payload
                 // bytes, so the receiver can check the decrypted content as well as the
                 // ciphertext.
-                payloadCrc8 = utils.crc_dallas.Checksum((byte) 0x00, payload);
+                payloadCrc8 = utils.crc_dallas.Checksum(0, payload);
 
                 var payloadLength = payload.Length + 3 + 7 & 0xF8;
                 body = new byte[payloadLength];
@@ -189,7 +189,7 @@ namespace Ralnono.Desktop.Application
                 // The outer checksum is taken over the ciphertext, so a receiver can reject a
                 // corrupted frame before decrypting it.
                 bodyEncrypted = utils.encoder.Encode(body, utils.key, false);
-                crc8 = utils.crc_dallas.Checksum((byte) 0x00, bodyEncrypted);
+                crc8 = utils.crc_dallas.Checksum(0, bodyEncrypted);
             }
 
             /// <summary>
@@ -201,7 +201,7 @@ namespace Ralnono.Desktop.Application
                 this.pktId = pktId;
                 this.body[0] = pktId;
                 bodyEncrypted = utils.encoder.Encode(body, utils.key, false);
-                crc8 = utils.crc_dallas.Checksum((byte) 0x00, bodyEncrypted);
+                crc8 = utils.crc_dallas.Checksum(0, bodyEncrypted);
             }
 
             /// <summary>
@@ -278,7 +278,7 @@ namespace Ralnono.Desktop.Application
                         state = State.SKIP;
                         // Any failure from here on leaves the state at SKIP, so the caller drops
                         // this candidate packet.
-                        if (utils.crc_dallas.Checksum((byte) 0x00, bodyEncrypted) == crc8)
+                        if (utils.crc_dallas.Checksum(0, bodyEncrypted) == crc8)
                         {
                             body = utils.decoder.Decode(bodyEncrypted, utils.key, false);
                             pktId = body[0];
@@ -290,7 +290,7 @@ namespace Ralnono.Desktop.Application
                             {
                                 payload = new byte[payloadLen];
                                 Buffer.BlockCopy(body, 2, payload, 0, payloadLen);
-                                payloadCrc8 = utils.crc_dallas.Checksum((byte) 0x00, payload);
+                                payloadCrc8 = utils.crc_dallas.Checksum(0, payload);
 
                                     if (payloadCrc8 == body[payloadLen + 2])
                                         state = State.COMPLETED;
@@ -405,7 +405,7 @@ namespace Ralnono.Desktop.Application
                 {
                     int bytesToRead = Math.Min(port.BytesToRead, incoming.Length - incomingPosition);
                     int stopPosition = incomingPosition + bytesToRead;
-                    var stepBytes = port.Read(incoming, incomingPosition, bytesToRead);
+                    port.Read(incoming, incomingPosition, bytesToRead);
                     var stepBytesOnly = new byte[bytesToRead];
                     Buffer.BlockCopy(incoming, incomingPosition, stepBytesOnly, 0, bytesToRead);
                     Logger.Instance.Trace("{0} > {1}", port.PortName, BitConverter.ToString(stepBytesOnly).Replace("-", " "));
@@ -437,14 +437,14 @@ namespace Ralnono.Desktop.Application
             }
 
             /// <summary>
-            /// Reply payload layout used here: [1] must be 0x01, [2] a length that counts two
-            /// header bytes plus the card value, [3] the card type, [4] flags, and from [5] the
-            /// card value bytes.
+            /// Reply payload layout used here: [1] must be CTLC0_CARD_INFO, [2] a length that
+            /// counts two header bytes plus the card value, [3] the card type, [4] flags, and from
+            /// [5] the card value bytes.
             /// </summary>
             private void pollReplyReceived(PacketC0 pkt)
             {
                 Logger.Instance.Trace("{0} > {1}", port.PortName, BitConverter.ToString(pkt.body).Replace("-", " "));
-                if (pkt.payload.Length <= 5 || 0x01 != pkt.payload[1])
+                if (pkt.payload.Length <= 5 || (byte)PacketC0.Control.CTLC0_CARD_INFO != pkt.payload[1])
                     return;
 
                 byte len = pkt.payload[2];
@@ -453,46 +453,46 @@ namespace Ralnono.Desktop.Application
                 // The card value is right-aligned into an 8-byte buffer, so the formats below can
                 // index from the end whatever the value length. For example, len 7 gives 5 value
                 // bytes, copied into value[3..7]; a longer value keeps its first 8 bytes.
-                var regStep = (byte)(len - 2);
-                byte type = pkt.payload[3];
+                var valueLength = (byte)(len - 2);
+                var type = (PacketC0.CardType)pkt.payload[3];
                 byte flags = pkt.payload[4];
 
                 byte[] value = new byte[8];
                 var stCardNumber = "";
 
-                Buffer.BlockCopy(pkt.payload, 5, value, Math.Max(0, value.Length - regStep), Math.Min(value.Length, regStep));
+                Buffer.BlockCopy(pkt.payload, 5, value, Math.Max(0, value.Length - valueLength), Math.Min(value.Length, valueLength));
 
                 UsbReader.USBZ2CardParser.USBZ2CardType intCardType = UsbReader.USBZ2CardParser.USBZ2CardType.uctNone;
                 switch (type)
                 {
-                    case 0x01://EMMARINE
-                    case 0x03://EM800
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_ASK://EMMARINE
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_SRD://EM800
                         intCardType = UsbReader.USBZ2CardParser.USBZ2CardType.uctEmMarine;
                         break;
-                    case 0x04://INNAR
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_INR://INNAR
                         intCardType = UsbReader.USBZ2CardParser.USBZ2CardType.uctINNAR;
                         break;
-                    case 0x05://SPP
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_SPP://SPP
                         intCardType = UsbReader.USBZ2CardParser.USBZ2CardType.uctSPP;
                         break;
-                    case 0x02://HID
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_HID://HID
                         intCardType = UsbReader.USBZ2CardParser.USBZ2CardType.uctHID;
                         break;
-                    case 0x07://mobile ID
-                    case 0x08:
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_BLE://mobile ID
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_BEA:
                         intCardType = UsbReader.USBZ2CardParser.USBZ2CardType.uctMobileID;
                         break;
-                    case 0x06://MIFARE
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_MIF://MIFARE
                         intCardType = UsbReader.USBZ2CardParser.USBZ2CardType.uctMifare;
                         break;
                 }
 
                 switch (type)
                 {
-                    case 0x01://EMMARINE
-                    case 0x03://EM800
-                    case 0x04://INNAR
-                    case 0x05://SPP
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_ASK://EMMARINE
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_SRD://EM800
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_INR://INNAR
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_SPP://SPP
                         // Format: two hex bytes, then a decimal 3-digit byte and a decimal 5-digit
                         // 16-bit number made from the last two bytes. The last three bytes give,
                         // for example, "012,34567".
@@ -503,7 +503,7 @@ namespace Ralnono.Desktop.Application
                             value[value.Length - 3],
                             (value[value.Length - 2] << 8) + value[value.Length - 1]);
                         break;
-                    case 0x02:
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_HID:
                         stCardNumber = String.Format("{0}[00{1:X2}{2:X2}{3:X2}] {4:D5}",
                             UsbReader.USBZ2CardParser.CardTypeStrings[(int)intCardType],
                             value[value.Length - 5],
@@ -511,12 +511,12 @@ namespace Ralnono.Desktop.Application
                             value[value.Length - 3],
                             (value[value.Length - 2] << 8) + value[value.Length - 1]);
                         break;
-                    case 0x07://mobile ID
-                    case 0x08:
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_BLE://mobile ID
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_BEA:
                         stCardNumber = String.Format("{0}[{1}]", UsbReader.USBZ2CardParser.CardTypeStrings[(int)intCardType],
                             BitConverter.ToString(value).Replace("-", string.Empty));
                         break;
-                    case 0x06: //MIFARE
+                    case PacketC0.CardType.RS_PRO_CARD_TYPE_MIF: //MIFARE
                         // Format items 5 and 6 are used twice, once in hex inside the brackets and
                         // once in decimal after them.
                         stCardNumber = String.Format("{0}[{1:X2}{2:X2}{3:X2}{4:X2}{5:X2}{6:X4}] {5:D3},{6:D5}",
@@ -649,14 +649,14 @@ namespace Ralnono.Desktop.Application
             /// <summary>
             /// Exceptions from the send task come back here as null, the same result as a timeout.
             /// </summary>
-            private async Task<PacketC0> sendPacket(PacketC0 pktRequest, PacketC0.Command replyCommandExcepted, int timeout = 0)
+            private async Task<PacketC0> sendPacket(PacketC0 pktRequest, PacketC0.Command replyCommandExpected, int timeout = 0)
             {
 
                 try
                 {
-                    return await sendPacketTask(pktRequest, replyCommandExcepted, timeout);
+                    return await sendPacketTask(pktRequest, replyCommandExpected, timeout);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     return null;
                 }
@@ -672,9 +672,7 @@ namespace Ralnono.Desktop.Application
                 hardwareSupportedIdentifierTypes = 0;
                 byte[] payload = { (byte)PacketC0.Command.CMDC0_GETTYPE };
                 PacketC0 pktRequest = new PacketC0(utils, payload);
-                PacketC0 pktReply = null;
-
-                pktReply = sendPacket(pktRequest, PacketC0.Command.CMDC0_REPLYTYPE).Result;
+                PacketC0 pktReply = sendPacket(pktRequest, PacketC0.Command.CMDC0_REPLYTYPE).Result;
                 if (pktReply != null)
                 {
                     // A type reply needs at least 11 payload bytes: the command byte, a 2-byte
@@ -737,9 +735,7 @@ namespace Ralnono.Desktop.Application
             {
                 byte[] payload = { (byte)PacketC0.Command.CMDC0_BE_DATA, (byte)PacketBE.Command.CMDBE_PROPERTY_READ, (byte)property };
                 PacketC0 pktRequest = new PacketC0(utils, payload);
-                PacketC0 pktReply = null;
-
-                pktReply = sendPacket(pktRequest, PacketC0.Command.CMDC0_BE_DATA_REPLY).Result;
+                PacketC0 pktReply = sendPacket(pktRequest, PacketC0.Command.CMDC0_BE_DATA_REPLY).Result;
                 if (pktReply == null)
                 {
                     throw new Interface.Error(Interface.Error.Codes.ReaderDoesNotRespond);
@@ -770,9 +766,7 @@ namespace Ralnono.Desktop.Application
                 Buffer.BlockCopy(data, 0, payload, 3, data.Length);
 
                 PacketC0 pktRequest = new PacketC0(utils, payload);
-                PacketC0 pktReply = null;
-
-                pktReply = sendPacket(pktRequest, PacketC0.Command.CMDC0_BE_DATA_REPLY).Result;
+                PacketC0 pktReply = sendPacket(pktRequest, PacketC0.Command.CMDC0_BE_DATA_REPLY).Result;
                 if (pktReply == null || pktReply.payload.Length < 5
                     || pktReply.payload[1] != (byte)PacketBE.Command.CMDBE_PROPERTY_WRITE_REPLY
                     || pktReply.payload[2] != (byte)property)
@@ -873,11 +867,8 @@ namespace Ralnono.Desktop.Application
                 // The firmware size is sent as four bytes in host order, at payload offsets 2 to
                 // 5.
                 Buffer.BlockCopy(BitConverter.GetBytes(firmware.Length), 0, payload, 2, 4);
-                PacketC0 pktRequest = null;
-                PacketC0 pktReply = null;
-
-                pktRequest = new PacketC0(utils, payload);
-                pktReply = sendPacket(pktRequest, PacketC0.Command.CMDC0_BE_DATA_REPLY).Result;
+                PacketC0 pktRequest = new PacketC0(utils, payload);
+                PacketC0 pktReply = sendPacket(pktRequest, PacketC0.Command.CMDC0_BE_DATA_REPLY).Result;
                 if (pktReply == null)
                 {
                     throw new Interface.Error(Interface.Error.Codes.ReaderDoesNotRespond);
@@ -891,7 +882,7 @@ namespace Ralnono.Desktop.Application
 
                 // Each chunk packet uses a 117-byte payload, the largest allowed: the command
                 // byte, a 4-byte offset, then up to 112 firmware bytes.
-                pktRequest = new PacketC0(utils, new byte[120 - 3]);
+                pktRequest = new PacketC0(utils, new byte[maximalBodyLength - 3]);
                 pktRequest.payload[0] = (byte)PacketC0.Command.CMDC0_BE_FILE_WRITE;
                 // The step is 112 bytes, since 5 of the 117 payload bytes are header. After a
                 // resize for the last chunk, payload.Length drops, but the loop has ended by then.
