@@ -18,8 +18,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Runtime.InteropServices;
 
-using WindowEnabler = System.IntPtr;
-
 namespace Anviz
 {
     /// <summary>
@@ -162,7 +160,7 @@ namespace Anviz
             /// <param name="h">reserved, input 0</param>
             /// <returns>0 - for SUCCESS, otherwise, failed</returns>
             [DllImport("AvzScanner.dll")]
-            public static extern fx_uint16 AvzShowImage(WindowEnabler pHND, byte[] praw, uint32 a, uint32 b, uint32 c, uint32 d, uint32 e, uint32 f, uint32 g, uint32 h);
+            public static extern fx_uint16 AvzShowImage(IntPtr pHND, byte[] praw, uint32 a, uint32 b, uint32 c, uint32 d, uint32 e, uint32 f, uint32 g, uint32 h);
 
             /// <summary>
             /// It is encoding two features to one block of data.

@@ -89,14 +89,14 @@ namespace Anviz
                         {
                             Console.Write("found...");
                             System.Threading.Thread.Sleep(100);
-                            uint hWnd = 0U;
+                            uint openResult = 0U;
                             // Tries device ids upward from the current one until an open returns
                             // 0; the loop stops when the short id wraps back to 0, giving up after
                             // every id has been tried. On success uDeviceId is the id that opened.
-                            while ((hWnd = UBio.Methods.AvzOpenDevice(this.uDeviceId, 0)) != 0 && (++this.uDeviceId) != 0)
+                            while ((openResult = UBio.Methods.AvzOpenDevice(this.uDeviceId, 0)) != 0 && (++this.uDeviceId) != 0)
                             {
                             }
-                            if (hWnd == 0U)
+                            if (openResult == 0U)
                             {
                                 Console.WriteLine("opened.");
                                 initialized = true;
@@ -205,7 +205,7 @@ namespace Anviz
         {
             while (!terminated)
             {
-                ushort uStatus = (ushort)0;
+                ushort uStatus = (ushort)Finger.Absent;
                 // The LED is closed on each poll while waiting for removal.
                 UBio.Methods.AvzCloseLED(uDeviceId);
                 System.Threading.Thread.Sleep(400);
@@ -267,16 +267,16 @@ namespace Anviz
                 // means no previews are sent.
                 var bitmaps = IdentificationMode ? NoBitmaps : SixBitmaps;
                 int r = 0;
-                for (int watchdog = 0; watchdog < images.Length; ++watchdog)
+                for (int scan = 0; scan < images.Length; ++scan)
                 {
                     if (!IdentificationMode)
                     {
-                        progress.RegistrationState = BiometricIdentification.FingerprintRegistrationProgress.WaitingFingerStatusIndexed[watchdog];
+                        progress.RegistrationState = BiometricIdentification.FingerprintRegistrationProgress.WaitingFingerStatusIndexed[scan];
                         // An owner may subscribe to the acquired event alone.
                         OnRegistrationProgress?.Invoke(progress);
                     }
 
-                    images[watchdog] = waitFinger();
+                    images[scan] = waitFinger();
 
                     // Identification needs a single scan, so it stops after the first image
                     // without waiting for removal.
@@ -287,7 +287,7 @@ namespace Anviz
 
                     // The lambda reads the loop variable when it runs, which is immediately, so it
                     // still refers to the current slot.
-                    bitmaps[watchdog] = WriteToByteArray(temp => {UBio.Methods.AvzSaveHueBMPFile(temp, images[watchdog]);});
+                    bitmaps[scan] = WriteToByteArray(temp => {UBio.Methods.AvzSaveHueBMPFile(temp, images[scan]);});
                     progress.RegistrationState = BiometricIdentification.FingerprintRegistrationProgress.State.WaitingRemoveFinger;
                     OnRegistrationProgress?.Invoke(progress);
                     waitFingerRemoved();
@@ -302,27 +302,27 @@ namespace Anviz
                 }
                 // Primed to 1 so that a run with no processed image is treated as failed.
                 r = 1;
-                for (int watchdog = 0; watchdog < 3; ++watchdog)
+                for (int scan = 0; scan < images.Length; ++scan)
                 {
                     Array.Clear(UBioSdk.gpFeature, 0, UBioSdk.gpFeature.Length);
                     Array.Clear(UBioSdk.gpBin, 0, UBioSdk.gpBin.Length);
                     // Any non-zero result discards all three scans and restarts capture from the
                     // first finger.
-                    r = UBio.Methods.AvzProcess(images[watchdog], UBioSdk.gpFeature, UBioSdk.gpBin, 1, 1, qualityThreshold);
+                    r = UBio.Methods.AvzProcess(images[scan], UBioSdk.gpFeature, UBioSdk.gpBin, 1, 1, qualityThreshold);
                     if (r != 0)
                     {
                         break;
                     }
-                    features[watchdog] = UBioSdk.gpFeature.ToArray();
+                    features[scan] = UBioSdk.gpFeature.ToArray();
                     if (IdentificationMode)
                     {
                         break;
                     }                    
-                    bitmaps[watchdog + 3] = WriteToByteArray(temp => {UBio.Methods.AvzSaveClrBMPFile(temp, UBioSdk.gpBin);});
+                    bitmaps[scan + 3] = WriteToByteArray(temp => {UBio.Methods.AvzSaveClrBMPFile(temp, UBioSdk.gpBin);});
                 }
                 // Retries the whole three-scan capture on a processing failure; there is no retry
                 // limit other than termination.
-                if (!(r is 0))
+                if (r != 0)
                 {
                     continue;
                 }
@@ -364,8 +364,7 @@ namespace Anviz
                         // Of the two scans of the least similar pair, worstImageIndex is the one
                         // that also matches the third scan worse: the scan that matches the other
                         // two worst. For levels (7, 3, 8), it is scan 1.
-                        int[] indexes = {worstLevelIndex, (worstLevelIndex + 1) % 3};
-                        int worstImageIndex = indexes[0];
+                        int worstImageIndex = worstLevelIndex;
                         if (level[(worstImageIndex+2)%3]>level[(worstImageIndex+1)%3])
                         {
                             worstImageIndex = (worstImageIndex+1) % 3;
