@@ -14,7 +14,7 @@ namespace BioSmart
 		// fpocx5.dll, BS_FPOCX5.dll ....
 
 		private IntPtr fpsdk_handle = IntPtr.Zero;
-		private int fpsdk_error = (int)0;
+		private int fpsdk_error = 0;
 		private string fpsdk_method = "";
 		public delegate void FingerPrintAcquiredDelegate(BiometricIdentification.BiometricIdentifier identifier);
 

@@ -14,7 +14,7 @@ namespace BioSmart
 		// PVSDK5x.dll...
 
 		private IntPtr pvsdk_handle = IntPtr.Zero;
-		private int pvsdk_error = (int)0;
+		private int pvsdk_error = 0;
 		private string pvsdk_method = "";
 
 		public delegate void PalmVeinAcquiredDelegate(BiometricIdentification.BiometricIdentifier identifier);

@@ -108,22 +108,22 @@ namespace ZKTeco
 							Trace("connected.");
 							
 							// Что выбраный прибор понимает по части биометрии: FP - отпечаток, Face - изображение лица, FV - отпечаток вены пальца, Palm - отпечаток вены ладони
-							string faceFunctonOn = string.Empty; // первый символ значения ни разу не встречался: '1' - вкл., '0' - выкл. Второй символ: '1' - FP поддерживается, '0' - не поддерживается; третий - Face; девятый - Palm
-							axCZKEM1.GetSysOption(iMachineNumber, "BiometricType", out faceFunctonOn);
+							string biometricType = string.Empty; // первый символ значения ни разу не встречался: '1' - вкл., '0' - выкл. Второй символ: '1' - FP поддерживается, '0' - не поддерживается; третий - Face; девятый - Palm
+							axCZKEM1.GetSysOption(iMachineNumber, "BiometricType", out biometricType);
 
-							if (!string.IsNullOrEmpty(faceFunctonOn))
+							if (!string.IsNullOrEmpty(biometricType))
 							{
-								bool fpSupported = (faceFunctonOn[1] == '1');
-								bool faceSupported = (faceFunctonOn[2] == '1');
+								bool fpSupported = (biometricType[1] == '1');
+								bool faceSupported = (biometricType[2] == '1');
 
 								Trace("FP is " + (fpSupported ? "supported" : "not supported"));
 								Trace("Face is " + (faceSupported ? "supported" : "not supported"));
 
-								if (faceFunctonOn.Length >= 9)
+								if (biometricType.Length >= 9)
 								{
 									
-									bool fingerVeinSupported = (faceFunctonOn[7] == '1');
-									bool palmVeinSupported = (faceFunctonOn[8] == '1');
+									bool fingerVeinSupported = (biometricType[7] == '1');
+									bool palmVeinSupported = (biometricType[8] == '1');
 
 									Trace("FV is " + (fingerVeinSupported ? "supported" : "not supported"));
 									Trace("Palm is " + (palmVeinSupported ? "supported" : "not supported"));
@@ -139,10 +139,10 @@ namespace ZKTeco
 							// disconnect so the next Init retries from scratch.
 							if (!initialized)
 							{
-								int irec = 0;
-								axCZKEM1.GetLastError(ref irec);
-								if (irec != 0)
-									Error("{0}:{1} Initialization error {2}", IPAddress, IPPort, irec.ToString());
+								int errorCode = 0;
+								axCZKEM1.GetLastError(ref errorCode);
+								if (errorCode != 0)
+									Error("{0}:{1} Initialization error {2}", IPAddress, IPPort, errorCode.ToString());
 								axCZKEM1.Disconnect();
 							}
 						}

@@ -284,8 +284,8 @@ namespace BioSmart.PalmVeinSdk
         /// </summary>
         public static int pbpvssdk5_identify(IntPtr handle, BSSDK_TEMPLATE_DATA templ, List<BSSDK_TEMPLATE_DATA> db, ref int index)
         {
-            int templ_index = -1;
-            return pbpvssdk5_identify_dist(handle, templ, db, ref index, ref templ_index);
+            int distance = -1;
+            return pbpvssdk5_identify_dist(handle, templ, db, ref index, ref distance);
         }
 
         /// <summary>
