@@ -27,12 +27,10 @@ namespace Utils
             datetimeFormat = "yyyy-MM-dd HH:mm:ss.fff";
             // The folder must already exist, because StreamWriter does not create directories.
             logFilename = DefaultLogsLocation + @"\" + Assembly.GetExecutingAssembly().GetName().Name + ".log";
-            string networkCheckStr = logFilename + " is created.";
-            bool bFileExists = File.Exists(logFilename);
             // Only a new file gets the creation line; append false creates it.
-            if (false == bFileExists)
+            if (!File.Exists(logFilename))
             {
-                WriteLine(DateTime.Now.ToString(datetimeFormat) + " " + networkCheckStr, false);
+                WriteLine(DateTime.Now.ToString(datetimeFormat) + " " + logFilename + " is created.", false);
             }
         }
 
@@ -106,11 +104,11 @@ namespace Utils
                 lock (lockObj)
                 {
                     // An empty text still opens the file, creating it if absent.
-                    using (StreamWriter ouf = new StreamWriter(logFilename, append, Encoding.Default))
+                    using (StreamWriter writer = new StreamWriter(logFilename, append, Encoding.Default))
                     {
                         if (text != "")
                         {
-                            ouf.WriteLine(text);
+                            writer.WriteLine(text);
                         }
                     }
                 }
